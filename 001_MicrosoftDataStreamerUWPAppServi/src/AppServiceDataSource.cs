@@ -70,9 +70,9 @@ namespace Microsoft.DataStreamer.UWP.AppService
 
         internal async Task WriteData(string data)
         {
-            // Data is forwarded only while connected or reconnected; in any other state it is
+            // Data is forwarded only while reading or recording; in any other state it is
             // dropped without error.
-            if (Status == DataSourceStatus.Connected || Status == DataSourceStatus.Reconnected)
+            if (Status == DataSourceStatus.Reading || Status == DataSourceStatus.Recording)
                 await SendDataEvent(data);
         }
 
