@@ -266,12 +266,22 @@ namespace Microsoft.DataStreamer.Serial
 
             // We need to read the serial buffer continuously. Otherwise,
             // the buffer would fill up with unprocessed data.
-            _serialPort.ReadExisting();
-            if (_serialPort.BytesToRead > 0)
+            try
             {
-                var data = new byte[_serialPort.BytesToRead];
-                // Empties anything left after ReadExisting so the buffer cannot fill up.
-                _serialPort.Read(data, 0, _serialPort.BytesToRead);
+                _serialPort.ReadExisting();
+                if (_serialPort.BytesToRead > 0)
+                {
+                    var data = new byte[_serialPort.BytesToRead];
+                    // Empties anything left after ReadExisting so the buffer cannot fill up.
+                    _serialPort.Read(data, 0, _serialPort.BytesToRead);
+                }
+            }
+            catch (Exception)
+            {
+                // A port whose device is gone can still report IsOpen, but reading it fails:
+                // that is the same lost connection.
+                InnerClose();
+                await UpdateStatus(DataSourceStatus.ConnectionMissing);
             }
 
             return false;

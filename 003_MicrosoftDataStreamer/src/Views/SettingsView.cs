@@ -18,7 +18,12 @@ namespace Microsoft.DataStreamer.Views
         {
             _workbook = workbook;
             Children.Add(new SettingView(worksheet, 2, localization["Settings_ChannelCount"], "DataChannelCountSetting",
-                workbook.ChannelCount, () => display.OnDimensionsChange(workbook)));
+                workbook.ChannelCount, () =>
+                {
+                    // A generated manifest is made anew for the new count.
+                    workbook.ActiveDataSource?.ManifestService.GenerateNew();
+                    display.OnDimensionsChange(workbook);
+                }));
             Children.Add(new SettingView(worksheet, 3, localization["Settings_RowCount"], "DataRowCountSetting",
                 workbook.RowCount, () => display.OnDimensionsChange(workbook)));
             Children.Add(new SettingView(worksheet, 4, localization["Settings_DataInterval"], "DataIntervalSetting",
