@@ -10,6 +10,7 @@ import os
 import select
 import signal
 import sys
+import termios
 import threading
 import time
 import tty
@@ -68,6 +69,14 @@ def read_port():
             print("received: " + line.decode(errors="replace").rstrip("\r"), flush=True)
 
 
+BAUDS = {getattr(termios, name): name[1:] for name in dir(termios) if name[0] == "B" and name[1:].isdigit()}
+
+
+def baud():
+    # The master shows the line settings the program set on the port, such as its baud rate.
+    return BAUDS.get(termios.tcgetattr(master)[4], "?")
+
+
 def read_stdin():
     if sys.stdin is None:
         return
@@ -102,7 +111,11 @@ def main():
         threading.Thread(target=read_port, daemon=True).start()
         threading.Thread(target=read_stdin, daemon=True).start()
         n = 0
+        shown = baud()
         while True:
+            if listening() and baud() != shown:
+                shown = baud()
+                print("baud: " + shown, flush=True)
             write_port("%d,%.2f,%.2f\n" % (n, 50 + 50 * math.sin(n / 10), 50 + 25 * math.cos(n / 7)))
             n += 1
             time.sleep(0.1)
