@@ -51,6 +51,12 @@ def write_port(data):
             return False
 
 
+def say(text):
+    # One write a line, so lines printed by two threads do not run into each other.
+    sys.stdout.write(text + "\n")
+    sys.stdout.flush()
+
+
 def read_port():
     pending = b""
     while True:
@@ -66,7 +72,7 @@ def read_port():
             continue
         while b"\n" in pending:
             line, pending = pending.split(b"\n", 1)
-            print("received: " + line.decode(errors="replace").rstrip("\r"), flush=True)
+            say("received: " + line.decode(errors="replace").rstrip("\r"))
 
 
 BAUDS = {getattr(termios, name): name[1:] for name in dir(termios) if name[0] == "B" and name[1:].isdigit()}
@@ -115,7 +121,7 @@ def main():
         while True:
             if listening() and baud() != shown:
                 shown = baud()
-                print("baud: " + shown, flush=True)
+                say("baud: " + shown)
             write_port("%d,%.2f,%.2f\n" % (n, 50 + 50 * math.sin(n / 10), 50 + 25 * math.cos(n / 7)))
             n += 1
             time.sleep(0.1)
