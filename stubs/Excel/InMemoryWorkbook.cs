@@ -56,6 +56,14 @@ namespace ExcelStandIn
             return Sheets.FirstOrDefault(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase));
         }
 
+        /// <summary>
+        /// The sheet the user names; a name that no sheet has is the user's mistake.
+        /// </summary>
+        public InMemoryWorksheet Get(string name)
+        {
+            return Find(name) ?? throw new ArgumentException($"No sheet '{name}'");
+        }
+
         public IWorksheetImpl FindWorksheet(WorksheetInfo info)
         {
             return Find(info.Title) ?? Find(info.AltTitle);
@@ -90,7 +98,7 @@ namespace ExcelStandIn
         /// </summary>
         public async Task Delete(string name)
         {
-            var sheet = Find(name) ?? throw new ArgumentException($"No sheet '{name}'");
+            var sheet = Get(name);
             await (OnSheetBeforeDelete?.Invoke(sheet.Name) ?? Task.CompletedTask);
             lock (_sheets)
             {
@@ -100,7 +108,7 @@ namespace ExcelStandIn
 
         public async Task Calculate(string name)
         {
-            var sheet = Find(name) ?? throw new ArgumentException($"No sheet '{name}'");
+            var sheet = Get(name);
             await (OnSheetCalculate?.Invoke(sheet.Name) ?? Task.CompletedTask);
         }
 
@@ -110,7 +118,7 @@ namespace ExcelStandIn
         /// </summary>
         public async Task Edit(string name, int row, int column, string text)
         {
-            var sheet = Find(name) ?? throw new ArgumentException($"No sheet '{name}'");
+            var sheet = Get(name);
             if (sheet.Protected)
             {
                 throw new InvalidOperationException($"The sheet '{name}' is protected");

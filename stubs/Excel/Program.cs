@@ -119,7 +119,7 @@ namespace ExcelStandIn
                             Console.WriteLine(string.Join(", ", excel.Sheets.Select(s => s.Name)));
                             break;
                         case "show":
-                            Console.Write((excel.Find(rest) ?? throw new ArgumentException($"No sheet '{rest}'")).Show());
+                            Console.Write(excel.Get(rest).Show());
                             break;
                         case "set":
                             var n = words.Length;

@@ -15,16 +15,9 @@ namespace Microsoft.DataStreamer.Core
         /// </summary>
         public static async Task<T> SafeStop<T>(this T activity, ILogger logger = null) where T : class, IActivity
         {
-            try
+            if (activity != null)
             {
-                if (activity != null)
-                {
-                    await activity.Stop();
-                }
-            }
-            catch (Exception ex)
-            {
-                await (logger?.TrackWarning(ex, LogCategory.App, nameof(Extensions), nameof(SafeStop)) ?? Task.CompletedTask);
+                await Safely(activity.Stop, logger, LogCategory.App, nameof(SafeStop));
             }
             return null;
         }
@@ -34,16 +27,9 @@ namespace Microsoft.DataStreamer.Core
         /// </summary>
         public static async Task<T> SafePause<T>(this T activity, ILogger logger = null) where T : class, IActivity
         {
-            try
+            if (activity != null)
             {
-                if (activity != null)
-                {
-                    await activity.Pause();
-                }
-            }
-            catch (Exception ex)
-            {
-                await (logger?.TrackWarning(ex, LogCategory.App, nameof(Extensions), nameof(SafePause)) ?? Task.CompletedTask);
+                await Safely(activity.Pause, logger, LogCategory.App, nameof(SafePause));
             }
             return activity;
         }
@@ -66,18 +52,23 @@ namespace Microsoft.DataStreamer.Core
 
         public static async Task<IDataSourceService> SafeDisposeAsync(this IDataSourceService dataSource, ILogger logger = null)
         {
+            if (dataSource != null)
+            {
+                await Safely(dataSource.DisposeAsync, logger, LogCategory.DataSource, nameof(SafeDisposeAsync));
+            }
+            return null;
+        }
+
+        private static async Task Safely(Func<Task> action, ILogger logger, LogCategory category, string memberName)
+        {
             try
             {
-                if (dataSource != null)
-                {
-                    await dataSource.DisposeAsync();
-                }
+                await action();
             }
             catch (Exception ex)
             {
-                await (logger?.TrackWarning(ex, LogCategory.DataSource, nameof(Extensions), nameof(SafeDisposeAsync)) ?? Task.CompletedTask);
+                await (logger?.TrackWarning(ex, category, nameof(Extensions), memberName) ?? Task.CompletedTask);
             }
-            return null;
         }
 
         /// <summary>
