@@ -17,7 +17,6 @@ namespace Microsoft.DataStreamer.AddIn
     /// </summary>
     public class DataStreamerAddIn
     {
-        private readonly IUserNotification _userNotification;
         private readonly WorkbookInjectors _injectors;
         private readonly IList<IDataSourceFactory> _factories;
 
@@ -31,7 +30,6 @@ namespace Microsoft.DataStreamer.AddIn
             var fileSystem = new FileSystem();
             var settings = UserSettings.Load(settingsPath);
 
-            _userNotification = userNotification;
             _injectors = new WorkbookInjectors
             {
                 Logger = logger,
@@ -53,7 +51,7 @@ namespace Microsoft.DataStreamer.AddIn
 
         public async Task<StreamerWorkbook> OpenWorkbook(IWorkbookImpl impl, IWorkbookProperties properties)
         {
-            var worksheetFactory = new StreamerWorksheetFactory(_injectors.LocalizedContent, _userNotification,
+            var worksheetFactory = new StreamerWorksheetFactory(_injectors.LocalizedContent, _injectors.UserNotification,
                 _injectors.SynchronizationContext);
             Workbook = new StreamerWorkbook(_injectors, impl, properties, worksheetFactory);
             worksheetFactory.Workbook = Workbook;
@@ -97,7 +95,7 @@ namespace Microsoft.DataStreamer.AddIn
                 await _injectors.Logger.TrackError(ex, LogCategory.App, nameof(DataStreamerAddIn), nameof(Connect));
                 await Workbook.DisconnectAll();
                 Workbook.UpdateRibbon();
-                _userNotification.Error(ex.Message);
+                _injectors.UserNotification.Error(ex.Message);
             }
         }
     }

@@ -20,7 +20,6 @@ namespace ExcelStandIn
 
         public Func<string, Task> OnSheetCalculate { get; set; }
         public Func<string, Task> OnSheetBeforeDelete { get; set; }
-        public InMemoryWorksheet ActiveSheet { get; set; }
 
         public IList<InMemoryWorksheet> Sheets
         {
@@ -77,7 +76,7 @@ namespace ExcelStandIn
                 created = sheet == null;
                 if (created)
                 {
-                    sheet = new InMemoryWorksheet(this, title);
+                    sheet = new InMemoryWorksheet(title);
                     var index = before == null ? -1 : _sheets.IndexOf(before as InMemoryWorksheet);
                     _sheets.Insert(index < 0 ? _sheets.Count : index, sheet);
                 }
@@ -119,10 +118,6 @@ namespace ExcelStandIn
         public async Task Edit(string name, int row, int column, string text)
         {
             var sheet = Get(name);
-            if (sheet.Protected)
-            {
-                throw new InvalidOperationException($"The sheet '{name}' is protected");
-            }
             sheet.SetCellValue(row, column, double.TryParse(text, out var number) ? number : text);
             await (sheet.OnChange?.Invoke(sheet.GetRange(row, column, 1, 1)) ?? Task.CompletedTask);
         }
@@ -130,13 +125,11 @@ namespace ExcelStandIn
 
     public class InMemoryWorksheet : IWorksheetImpl
     {
-        private readonly InMemoryWorkbook _workbook;
         private readonly Dictionary<(int Row, int Column), object> _cells = new Dictionary<(int, int), object>();
         private readonly Dictionary<string, (int Row, int Column)> _names = new Dictionary<string, (int, int)>();
 
-        public InMemoryWorksheet(InMemoryWorkbook workbook, string name)
+        public InMemoryWorksheet(string name)
         {
-            _workbook = workbook;
             Name = name;
         }
 
@@ -204,7 +197,6 @@ namespace ExcelStandIn
 
         public void Activate()
         {
-            _workbook.ActiveSheet = this;
         }
 
         internal void Clear(int row, int column, int numRows, int numColumns)

@@ -17,7 +17,7 @@ namespace System.Management
         private static readonly Regex _select = new Regex(
             @"^\s*SELECT\s+\*\s+FROM\s+(\w+)\s*(?:WHERE\s+(.*))?$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
-        private static readonly Regex _condition = new Regex(@"(\w+)\s*=\s*(?:""([^""]*)""|'([^']*)')");
+        private static readonly Regex _condition = new Regex(@"(\w+)\s*=\s*""([^""]*)""");
 
         private readonly string _query;
 
@@ -37,7 +37,7 @@ namespace System.Management
             var conditions = new Dictionary<string, string> { { "Class", match.Groups[1].Value } };
             foreach (Match condition in _condition.Matches(match.Groups[2].Value))
             {
-                conditions[condition.Groups[1].Value] = condition.Groups[2].Success ? condition.Groups[2].Value : condition.Groups[3].Value;
+                conditions[condition.Groups[1].Value] = condition.Groups[2].Value;
             }
 
             var found = new List<ManagementObject>();

@@ -160,7 +160,7 @@ namespace Windows.ApplicationModel.AppService
 
             if (Close() && !_disposed)
             {
-                ServiceClosed?.Invoke(this, new AppServiceClosedEventArgs(AppServiceClosedStatus.Completed));
+                ServiceClosed?.Invoke(this, new AppServiceClosedEventArgs());
             }
         }
 
@@ -217,15 +217,7 @@ namespace Windows.ApplicationModel.AppService
             foreach (var property in element.EnumerateObject())
             {
                 var value = property.Value;
-                set[property.Name] = value.ValueKind switch
-                {
-                    JsonValueKind.String => value.GetString(),
-                    JsonValueKind.Number => value.TryGetInt32(out var number) ? (object)number : value.GetDouble(),
-                    JsonValueKind.True => true,
-                    JsonValueKind.False => false,
-                    JsonValueKind.Null => null,
-                    _ => value.GetRawText()
-                };
+                set[property.Name] = value.ValueKind == JsonValueKind.String ? value.GetString() : value.GetRawText();
             }
             return set;
         }

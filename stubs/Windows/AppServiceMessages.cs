@@ -15,7 +15,6 @@ namespace Windows.ApplicationModel.AppService
         Success,
         AppNotInstalled,
         AppUnavailable,
-        AppServiceUnavailable,
         Unknown
     }
 
@@ -25,20 +24,7 @@ namespace Windows.ApplicationModel.AppService
     public enum AppServiceResponseStatus
     {
         Success,
-        Failure,
-        ResourceLimitsExceeded,
-        Unknown
-    }
-
-    /// <summary>
-    /// Why a connection closed.
-    /// </summary>
-    public enum AppServiceClosedStatus
-    {
-        Completed,
-        Canceled,
-        ResourceLimitsExceeded,
-        Unknown
+        Failure
     }
 
     /// <summary>
@@ -114,11 +100,5 @@ namespace Windows.ApplicationModel.AppService
     /// </summary>
     public class AppServiceClosedEventArgs
     {
-        internal AppServiceClosedEventArgs(AppServiceClosedStatus status)
-        {
-            Status = status;
-        }
-
-        public AppServiceClosedStatus Status { get; }
     }
 }

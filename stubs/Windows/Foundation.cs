@@ -8,19 +8,13 @@ using Windows.Storage.Streams;
 namespace Windows.Foundation
 {
     /// <summary>
-    /// A width and a height.
+    /// A width and a height; the stand-in's logos come in one size, so it keeps neither.
     /// </summary>
     public struct Size
     {
         public Size(double width, double height)
         {
-            Width = width;
-            Height = height;
         }
-
-        public double Width { get; set; }
-
-        public double Height { get; set; }
     }
 
     /// <summary>

@@ -19,14 +19,11 @@ namespace Microsoft.DataStreamer.Core
         private readonly IStreamerWorkbook _workbook;
         private TextWriter _writer;
 
-        public RecordingActivity(IStreamerWorkbook workbook, TextWriter writer, string path)
+        public RecordingActivity(IStreamerWorkbook workbook, TextWriter writer)
         {
             _workbook = workbook;
             _writer = writer;
-            Path = path;
         }
-
-        public string Path { get; }
 
         public Task Start()
         {
@@ -88,8 +85,8 @@ namespace Microsoft.DataStreamer.Core
 
         public async Task<IActivity> Create(IStreamerWorkbook workbook, IUserNotification userNotification)
         {
-            var path = System.IO.Path.Combine(_folder, $"recording-{DateTime.Now:yyyyMMdd-HHmmss-fff}.csv");
-            var recording = new RecordingActivity(workbook, _fileSystem.CreateText(path), path);
+            var path = Path.Combine(_folder, $"recording-{DateTime.Now:yyyyMMdd-HHmmss-fff}.csv");
+            var recording = new RecordingActivity(workbook, _fileSystem.CreateText(path));
             await recording.Start();
             await _logger.TrackEvent("RecordingStarted", new System.Collections.Generic.Dictionary<string, string> { { "File", path } });
             return recording;

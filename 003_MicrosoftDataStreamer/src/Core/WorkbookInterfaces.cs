@@ -42,7 +42,6 @@ namespace Microsoft.DataStreamer.Core
     {
         string Name { get; }
         IWorksheetImpl Implementation { get; }
-        void Render();
         void ReRender();
         void Activate();
         void SendMessage(string msg);
@@ -50,7 +49,6 @@ namespace Microsoft.DataStreamer.Core
 
     public interface IDataWorksheet : IWorksheet, IDataSink
     {
-        Guid SinkId { get; }
         IDataSink DataSink { get; set; }
         void ClearData();
         Task SendDataOut();
@@ -117,8 +115,6 @@ namespace Microsoft.DataStreamer.Core
     [Flags]
     public enum PromptButtons
     {
-        None = 0,
-        OK = 1,
         Yes = 2,
         No = 4,
         Cancel = 8,

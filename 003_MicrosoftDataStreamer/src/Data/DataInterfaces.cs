@@ -9,8 +9,6 @@ namespace Microsoft.DataStreamer.Data
         Closed,
         Opened,
         Connect,
-        Connected,
-        Reconnected,
         Reading,
         Recording,
         Disconnect,
@@ -36,7 +34,6 @@ namespace Microsoft.DataStreamer.Data
         bool IsOpen { get; }
         int ReadInterval { get; set; }
         string ConnectActivityName { get; }
-        string ReadActivityName { get; }
         ICommandService CommandService { get; }
         IDataSourceService DataSourceService { get; set; }
         Task Open();

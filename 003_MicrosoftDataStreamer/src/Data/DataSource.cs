@@ -12,12 +12,10 @@ namespace Microsoft.DataStreamer.Data
     public abstract class DataSource : IDataSource
     {
         private readonly List<IDataSink> _sinks = new List<IDataSink>();
-        private readonly ICommandService _commandService;
 
         protected DataSource(IDataSink dataSink, ILogger logger, ICommandService commandService = null)
         {
             Logger = logger;
-            _commandService = commandService;
             if (dataSink != null)
             {
                 _sinks.Add(dataSink);
@@ -35,7 +33,7 @@ namespace Microsoft.DataStreamer.Data
         public DataStreamerEventNotification EventNotify { get; protected set; }
         public IDataSourceService DataSourceService { get; set; }
         public DataSourceManifest Manifest => DataSourceService?.Manifest;
-        public virtual ICommandService CommandService => _commandService;
+        public virtual ICommandService CommandService => null;
 
         public abstract string NameSuffix { get; }
         public abstract string ConnectActivityName { get; }

@@ -11,13 +11,11 @@ namespace Microsoft.DataStreamer.Data
     /// </summary>
     public class DataSourceService : IDataSourceService
     {
-        private readonly IStreamerWorkbook _workbook;
         private readonly SampleCounter _counter;
 
         public DataSourceService(IDataSource dataSource, IStreamerWorkbook workbook)
         {
             DataSource = dataSource;
-            _workbook = workbook;
             ManifestService = new ManifestService(workbook, dataSource);
             _counter = new SampleCounter(workbook);
             dataSource.DataSourceService = this;
@@ -37,25 +35,16 @@ namespace Microsoft.DataStreamer.Data
         }
 
         /// <summary>
-        /// The connect activity opens the source and closes it when stopped; the read activity
-        /// reads until stopped.
+        /// The connect activity opens the source and closes it when stopped.
         /// </summary>
         public async Task<IActivity> StartActivity(string name)
         {
-            IActivity activity;
-            if (name == DataSource.ConnectActivityName)
-            {
-                activity = new SourceActivity(DataSource.Open, DataSource.Close);
-            }
-            else if (name == DataSource.ReadActivityName)
-            {
-                activity = new SourceActivity(() => StartReading(), StopReading);
-            }
-            else
+            if (name != DataSource.ConnectActivityName)
             {
                 throw new ArgumentException($"Unknown activity '{name}'", nameof(name));
             }
 
+            var activity = new SourceActivity(DataSource.Open, DataSource.Close);
             await activity.Start();
             return activity;
         }

@@ -20,8 +20,6 @@ namespace Microsoft.DataStreamer.Data
             : base(dataSink, logger)
         {
             _path = path;
-            Type = "File";
-            IsReadOnly = true;
             DisplayName = Path.GetFileName(path);
         }
 

@@ -14,7 +14,6 @@ namespace Microsoft.DataStreamer.Views
     {
         private const int HeaderRow = 2;
         private const int ValueRow = 3;
-        private const int MaxColumns = 16384;
 
         private readonly ILocalizedContent _localization;
 
@@ -52,7 +51,7 @@ namespace Microsoft.DataStreamer.Views
         /// </summary>
         public void ResetDimensions()
         {
-            ClearCells(HeaderRow, ChannelCount + 1, 2, MaxColumns - ChannelCount);
+            ClearCells(HeaderRow, ChannelCount + 1, 2, Workbook.Worksheet.MaxColumns - ChannelCount);
             Render();
         }
 

@@ -13,7 +13,6 @@ namespace Microsoft.DataStreamer.Views
     {
         private const int ChannelsRow = 6;
         private const int JsonColumn = 12;
-        private const int MaxRows = 1048576;
 
         private readonly DataSourceManifest _manifest;
         private readonly ILocalizedContent _localization;
@@ -52,7 +51,7 @@ namespace Microsoft.DataStreamer.Views
             if (msg == "ClearGhostChannels")
             {
                 Render();
-                ClearCells(NumRows + 1, Column, MaxRows - NumRows, 1);
+                ClearCells(NumRows + 1, Column, Workbook.Worksheet.MaxRows - NumRows, 1);
             }
         }
 

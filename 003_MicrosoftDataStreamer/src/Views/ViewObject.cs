@@ -9,7 +9,7 @@ namespace Microsoft.DataStreamer.Views
     /// A block of cells on a sheet, made of child blocks, that draws itself and may take the
     /// user's edits within it through OnChange (row, column).
     /// </summary>
-    public class ViewObject : IDisposable
+    public class ViewObject
     {
         public ViewObject(IWorksheet worksheet, int row, int column, int numRows = 1, int numColumns = 1)
         {
@@ -79,10 +79,6 @@ namespace Microsoft.DataStreamer.Views
                     range.ClearContents();
                 }
             }
-        }
-
-        public virtual void Dispose()
-        {
         }
     }
 }

@@ -10,8 +10,8 @@ namespace Microsoft.DataStreamer.Workbook
     /// </summary>
     public abstract class Worksheet : IWorksheet
     {
-        private const int MaxRows = 1048576;
-        private const int MaxColumns = 16384;
+        internal const int MaxRows = 1048576;
+        internal const int MaxColumns = 16384;
         private readonly IWorksheetImpl _impl;
 
         protected Worksheet(IStreamerWorkbook workbook, IWorksheetImpl worksheet, ILocalizedContent localization,
