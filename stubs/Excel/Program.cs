@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.DataStreamer.AddIn;
 using Microsoft.DataStreamer.Core;
@@ -14,13 +15,16 @@ namespace ExcelStandIn
 {
     /// <summary>
     /// The ribbon, which prints its state, and the message boxes, which print and read the
-    /// answer from the console.
+    /// answer from the console. One reader at a time takes a line from the input: a line read
+    /// for a command while a prompt waits is that prompt's answer.
     /// </summary>
     public class ConsoleHost : IRibbon, IUserNotification, IAdvancedWindowManager
     {
         private readonly TextReader _input;
         private readonly TextWriter _output;
         private readonly ILocalizedContent _localization = new LocalizedContent();
+        private readonly SemaphoreSlim _reading = new SemaphoreSlim(1);
+        private TaskCompletionSource<string> _answer;
 
         public ConsoleHost(TextReader input, TextWriter output)
         {
@@ -44,9 +48,45 @@ namespace ExcelStandIn
 
         public PromptButtons Prompt(PromptButtons buttons, string message)
         {
+            var answer = new TaskCompletionSource<string>();
+            lock (_reading)
+            {
+                _answer = answer;
+            }
             _output.WriteLine($"[prompt] {message} ({buttons}; answer Y, N or C)");
-            var answer = _input.ReadLine()?.Trim().ToUpperInvariant() ?? "";
-            return answer.StartsWith("Y") ? PromptButtons.Yes : answer.StartsWith("N") ? PromptButtons.No : PromptButtons.Cancel;
+            if (_reading.Wait(0))
+            {
+                lock (_reading)
+                {
+                    _answer = null;
+                }
+                answer.SetResult(_input.ReadLine());
+                _reading.Release();
+            }
+            var text = answer.Task.Result?.Trim().ToUpperInvariant() ?? "";
+            return text.StartsWith("Y") ? PromptButtons.Yes : text.StartsWith("N") ? PromptButtons.No : PromptButtons.Cancel;
+        }
+
+        /// <summary>
+        /// The next command line; null at the end of the input.
+        /// </summary>
+        public async Task<string> ReadLine()
+        {
+            while (true)
+            {
+                await _reading.WaitAsync();
+                var line = await Task.Run(_input.ReadLine);
+                lock (_reading)
+                {
+                    _reading.Release();
+                    if (_answer == null)
+                    {
+                        return line;
+                    }
+                    _answer.SetResult(line);
+                    _answer = null;
+                }
+            }
         }
     }
 
@@ -64,7 +104,7 @@ namespace ExcelStandIn
             Console.WriteLine("Excel stand-in: devices, connect N, import FILE, start [samples] [seconds], stop, record, pause, " +
                 "stoprecord, reset, disconnect, sheets, show SHEET, set SHEET ROW COL VALUE, calc SHEET, delete SHEET, quit");
             string line;
-            while ((line = Console.ReadLine()) != null)
+            while ((line = await host.ReadLine()) != null)
             {
                 var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                 var rest = string.Join(" ", words.Skip(1));
