@@ -11,27 +11,23 @@ namespace Microsoft.DataStreamer.Tests
     public class AppServiceJobsTests
     {
         [Fact]
-        public async Task ConnectingAnAppTakesItsManifest_StreamsItsData_AndRunsItsCommands()
+        public async Task ConnectingAnAppTakesItsManifest_StreamsItsData_RunsCommandsBothWays_AndSendsItEvents()
         {
-            var test = await TestHost.Start();
-            await test.Connect("Companion Sample");
-            try
-            {
-                Assert.Equal(new[] { "Data In", "Data Out", "Settings", "Manifest", "Commands" }, test.Excel.Sheets.Select(s => s.Name));
-                Assert.Equal("companion-sample-1", test.Excel.Find("Manifest").GetRangeValue("Manifest_Id"));
-                Assert.Equal("Blink", test.Cell("Commands", 2, 1));
+            using var excel = new ExcelConsole("{\"command\":\"StartData\"}");
+            await excel.Connect("Companion Sample");
 
-                await test.Workbook.StartReading();
-                await TestHost.WaitFor(() => test.Cell("Data In", 6, 2) != null);
-                Assert.Equal("Light", test.Cell("Data In", 4, 2));
+            await excel.TypeUntil("sheets", "Data In, Data Out, Settings, Manifest, Commands");
+            await excel.TypeUntil("show Manifest", "Id | companion-sample-1");
+            await excel.WaitFor("reading: yes");
+            await excel.WaitFor("host answered command: {\"Result\": \"{\\\"command\\\":\\\"StartData\\\",\\\"message\\\":null,\\\"success\\\":true}\"}");
+            await excel.WaitFor("request {\"Command\": \"Event\", \"Data\": \"Reading\"}");
+            await excel.TypeUntil("show Data In", "   6: ");
+            await excel.TypeUntil("show Data In", "Time | Light | Sound | Motion");
 
-                await test.Excel.Edit("Commands", 2, 3, "run");
-                Assert.Equal("OK", test.Cell("Commands", 2, 3));
-            }
-            finally
-            {
-                await test.Workbook.DisconnectAll();
-            }
+            excel.Type("set Data Out 3 1 7");
+            await excel.WaitFor("request {\"Command\": \"Write\", \"Data\": \"7,,\"}");
+            excel.Type("set Commands 2 3 run");
+            await excel.TypeUntil("show Commands", "2: Blink | Blink the light | OK");
         }
 
         [Fact]
@@ -60,10 +56,11 @@ namespace Microsoft.DataStreamer.Tests
         public async Task AnAppThatGoesAwayIsClosedByThePoll()
         {
             var test = await TestHost.Start();
+            var running = TestHost.Children("stubs/companion_app.py");
             await test.Connect("Companion Sample");
             var source = test.Workbook.ActiveDataSource.DataSource;
 
-            Process.Start("pkill", "-f stubs/companion_app.py").WaitForExit();
+            Process.GetProcessById(TestHost.Children("stubs/companion_app.py").Except(running).Single()).Kill();
 
             await TestHost.WaitFor(() => source.Status == DataSourceStatus.Closed);
             Assert.False(source.IsOpen);

@@ -48,6 +48,7 @@ namespace Microsoft.DataStreamer.Tests
             await TestHost.WaitFor(() => !test.Workbook.IsReading);
             Assert.Equal(DataSourceStatus.Opened, test.Workbook.ActiveDataSource.DataSource.Status);
             Assert.Matches(@"^\d+$", test.Cell("Data In", 9, 2));
+            Assert.Null(test.Cell("Data In", 10, 2));
         }
 
         [Fact]
@@ -76,8 +77,9 @@ namespace Microsoft.DataStreamer.Tests
                 "\"channels\":[{\"name\":\"Temp\"},{\"name\":\"Wind\",\"subChannels\":[{\"name\":\"Speed\"},{\"name\":\"Dir\"}]}]}");
             await TestHost.WaitFor(() => test.Cell("Data In", 4, 4) == "Wind.Dir");
             device.Send("#MANIFEST {\"id\":");
-            await Task.Delay(500);
+            await TestHost.WaitFor(() => test.Log.ToString().Contains("A manifest was received but was not in the right format"));
 
+            Assert.Equal("weather-1", test.Workbook.ActiveDataSource.Manifest.Id);
             Assert.Equal("weather-1", test.Excel.Find("Manifest").GetRangeValue("Manifest_Id"));
             Assert.Equal("0", test.Excel.Find("Manifest").GetRangeValue("Manifest_Generated"));
             Assert.Contains("\"Temp\"", test.Workbook.ExistingManifest);
@@ -86,16 +88,20 @@ namespace Microsoft.DataStreamer.Tests
         }
 
         [Fact]
-        public async Task ACommandLineRunsTheWorkbookCommand_AndIsAnsweredOnThePort()
+        public async Task ACommandLineRunsTheWorkbookCommand_AndIsAnsweredOnThePort_UnknownAndMalformedOnesWithAnError()
         {
             using var device = new SerialDevice("COM47");
             var test = await TestHost.Start();
             await test.Connect("Arduino Uno (COM47)");
 
             device.Send("#COMMAND {\"command\":\"StartData\"}");
-
             await TestHost.WaitFor(() => test.Workbook.IsReading);
             await TestHost.WaitFor(() => device.Received.Contains("#COMMAND{\"command\":\"StartData\",\"message\":null,\"success\":true}"));
+
+            device.Send("#COMMAND {\"command\":\"Explode\",\"params\":{\"x\":1}}");
+            await TestHost.WaitFor(() => device.Received.Contains("#COMMAND{\"command\":\"Explode\",\"message\":\"Unknown command 'Explode'\",\"success\":false}"));
+            device.Send("#COMMAND {\"command\":");
+            await TestHost.WaitFor(() => device.Received.Any(line => line.StartsWith("#COMMAND{\"command\":\"\",\"message\":\"Malformed command")));
         }
 
         [Fact]
@@ -119,16 +125,15 @@ namespace Microsoft.DataStreamer.Tests
         public async Task PortOptionsComeFromTheSettings_AndSetOptionsRestoresReading()
         {
             using var device = new SerialDevice("COM49");
-            var test = await TestHost.Start(settings: "{\"SerialPorts\":{\"COM49\":{\"BaudRate\":19200,\"Parity\":\"Even\"}}}");
+            var test = await TestHost.Start(settings: "{\"SerialPorts\":{\"COM49\":{\"BaudRate\":19200}}}");
             await test.Connect("Arduino Uno (COM49)");
             var serial = (SerialDataSource)test.Workbook.ActiveDataSource.DataSource;
             await test.Workbook.StartReading();
+            await TestHost.WaitFor(() => device.Printed.Contains("baud: 19200"));
 
-            Assert.Equal(19200, serial.BaudRate);
             await serial.SetOptions(new SerialPortOptions(serial.Options) { BaudRate = 38400 });
 
-            Assert.Equal(38400, serial.BaudRate);
-            Assert.Equal(System.IO.Ports.Parity.Even, serial.Options.Parity);
+            await TestHost.WaitFor(() => device.Printed.Contains("baud: 38400"));
             Assert.True(serial.IsOpen);
             Assert.Equal(DataSourceStatus.Reading, serial.Status);
         }

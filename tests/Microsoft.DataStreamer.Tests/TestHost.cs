@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -16,13 +17,14 @@ using Xunit;
 namespace Microsoft.DataStreamer.Tests
 {
     /// <summary>
-    /// The program as the Excel console starts it: the add-in on an in-memory workbook, with the
-    /// user's answers to prompts given up front and what the ribbon and message boxes print kept.
+    /// The program as the Excel console starts it: the add-in on an in-memory workbook, with what
+    /// the ribbon, the message boxes and the log print kept.
     /// </summary>
     internal sealed class TestHost
     {
         public static readonly string Root = FindRoot();
         public readonly StringWriter Output = new StringWriter();
+        public readonly StringWriter Log = new StringWriter();
         public readonly InMemoryWorkbook Excel = new InMemoryWorkbook();
         public readonly string Folder = Directory.CreateTempSubdirectory().FullName;
         public DataStreamerAddIn AddIn;
@@ -34,12 +36,12 @@ namespace Microsoft.DataStreamer.Tests
             Directory.SetCurrentDirectory(Root);
         }
 
-        public static async Task<TestHost> Start(string answers = "", string settings = "{}")
+        public static async Task<TestHost> Start(string settings = "{}")
         {
             var test = new TestHost();
             File.WriteAllText(Path.Combine(test.Folder, "settings.json"), settings);
-            var host = new ConsoleHost(new StringReader(answers), TextWriter.Synchronized(test.Output));
-            test.AddIn = new DataStreamerAddIn(host, host, TextWriter.Null, Path.Combine(test.Folder, "settings.json"), test.Folder);
+            var host = new ConsoleHost(TextReader.Null, TextWriter.Synchronized(test.Output));
+            test.AddIn = new DataStreamerAddIn(host, host, TextWriter.Synchronized(test.Log), Path.Combine(test.Folder, "settings.json"), test.Folder);
             test.Workbook = await test.AddIn.OpenWorkbook(test.Excel, test.Excel);
             return test;
         }
@@ -63,6 +65,31 @@ namespace Microsoft.DataStreamer.Tests
             Assert.True(condition());
         }
 
+        /// <summary>
+        /// The ids of the processes that this test process started with the command line.
+        /// </summary>
+        public static IList<int> Children(string commandLine)
+        {
+            var children = new List<int>();
+            foreach (var folder in Directory.GetDirectories("/proc").Where(f => int.TryParse(Path.GetFileName(f), out _)))
+            {
+                try
+                {
+                    var stat = File.ReadAllText(Path.Combine(folder, "stat"));
+                    if (stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1] == Environment.ProcessId.ToString() &&
+                        File.ReadAllText(Path.Combine(folder, "cmdline")).Contains(commandLine))
+                    {
+                        children.Add(int.Parse(Path.GetFileName(folder)));
+                    }
+                }
+                catch (IOException)
+                {
+                    // The process has just ended.
+                }
+            }
+            return children;
+        }
+
         private static string FindRoot()
         {
             var folder = AppContext.BaseDirectory;
@@ -81,7 +108,7 @@ namespace Microsoft.DataStreamer.Tests
     {
         private readonly Process _process;
         private readonly string _registration;
-        public readonly ConcurrentQueue<string> Received = new ConcurrentQueue<string>();
+        public readonly ConcurrentQueue<string> Printed = new ConcurrentQueue<string>();
 
         public SerialDevice(string port, string description = "Arduino Uno")
         {
@@ -93,16 +120,16 @@ namespace Microsoft.DataStreamer.Tests
                 RedirectStandardError = true,
                 WorkingDirectory = TestHost.Root
             });
-            _process.OutputDataReceived += (sender, args) =>
-            {
-                if (args.Data?.StartsWith("received: ") == true)
-                {
-                    Received.Enqueue(args.Data.Substring("received: ".Length));
-                }
-            };
+            _process.OutputDataReceived += (sender, args) => Printed.Enqueue(args.Data);
             _process.BeginOutputReadLine();
             TestHost.WaitFor(() => File.Exists(_registration)).Wait();
         }
+
+        /// <summary>
+        /// The lines the device received on its port.
+        /// </summary>
+        public IEnumerable<string> Received => Printed.Where(line => line?.StartsWith("received: ") == true)
+            .Select(line => line.Substring("received: ".Length));
 
         public void Send(string line)
         {
@@ -124,5 +151,87 @@ namespace Microsoft.DataStreamer.Tests
 
         [DllImport("libc")]
         private static extern int kill(int pid, int signal);
+    }
+
+    /// <summary>
+    /// Runs the Excel console as a user does: it types lines into it and keeps what it and the
+    /// apps it starts print.
+    /// </summary>
+    internal sealed class ExcelConsole : IDisposable
+    {
+        private readonly Process _process;
+        public readonly ConcurrentQueue<string> Printed = new ConcurrentQueue<string>();
+
+        public ExcelConsole(string companionCommand = null)
+        {
+            var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "ExcelStandIn.dll"))
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                WorkingDirectory = TestHost.Root
+            };
+            start.Environment["DATASTREAMER_SETTINGS"] = "no-settings.json";
+            start.Environment["COMPANION_SEND_COMMAND"] = companionCommand ?? "";
+            _process = Process.Start(start);
+            _process.OutputDataReceived += (sender, args) => Printed.Enqueue(args.Data);
+            _process.ErrorDataReceived += (sender, args) => Printed.Enqueue(args.Data);
+            _process.BeginOutputReadLine();
+            _process.BeginErrorReadLine();
+        }
+
+        public void Type(string line)
+        {
+            _process.StandardInput.WriteLine(line);
+            _process.StandardInput.Flush();
+        }
+
+        /// <summary>
+        /// Waits until the console has printed the text the given number of times.
+        /// </summary>
+        public Task WaitFor(string text, int times = 1)
+        {
+            return TestHost.WaitFor(() => Printed.Count(line => line?.Contains(text) == true) >= times, 10000);
+        }
+
+        /// <summary>
+        /// Types the command again until what it prints holds the text, as a user looks again.
+        /// </summary>
+        public async Task TypeUntil(string command, string text)
+        {
+            for (var waited = 0; waited < 10000; waited += 200)
+            {
+                var from = Printed.Count;
+                Type(command);
+                await Task.Delay(200);
+                if (Printed.Skip(from).Any(line => line?.Contains(text) == true))
+                {
+                    return;
+                }
+            }
+            Assert.Fail($"'{command}' did not show '{text}'");
+        }
+
+        /// <summary>
+        /// Lists the sources and connects the one whose name starts with the given one.
+        /// </summary>
+        public async Task Connect(string name)
+        {
+            Type("devices");
+            await WaitFor(". " + name);
+            Type("connect " + Printed.Last(line => line?.Contains(". " + name) == true).Split('.')[0]);
+        }
+
+        public void Dispose()
+        {
+            if (!_process.HasExited)
+            {
+                Type("quit");
+            }
+            if (!_process.WaitForExit(10000))
+            {
+                _process.Kill(true);
+            }
+        }
     }
 }

@@ -46,19 +46,29 @@ namespace Microsoft.DataStreamer.Tests
         }
 
         [Fact]
-        public async Task RecordingWritesTheRowsToACsvFile_PausingKeepsIt()
+        public async Task RecordingWritesTheRowsToACsvFile_PausingAndStoppingEndTheRowsInIt()
         {
-            var test = await Import(5);
+            var test = await Import(500);
+            int Current() => int.Parse(test.Cell("Data In", 2, 2) ?? "0");
+            string[] Recorded(int index) => File.ReadAllLines(Directory.GetFiles(test.Folder, "recording-*.csv").OrderBy(f => f).ElementAt(index));
             await test.Workbook.StartReading();
             await test.Workbook.StartRecording();
             Assert.Equal(DataSourceStatus.Recording, test.Workbook.ActiveDataSource.DataSource.Status);
 
-            await TestHost.WaitFor(() => test.Cell("Data In", 9, 2) == "5");
+            await TestHost.WaitFor(() => Current() >= 5);
             await test.Workbook.PauseRecording();
+            var paused = Recorded(0);
+            await TestHost.WaitFor(() => Current() >= int.Parse(paused.Last().Split(',')[0]) + 5);
             await test.Workbook.StopRecording();
+            Assert.Equal(paused, Recorded(0));
 
-            var recording = Directory.GetFiles(test.Folder, "recording-*.csv").Single();
-            Assert.Equal("5,10,15", File.ReadLines(recording).Last());
+            await test.Workbook.StartRecording();
+            await TestHost.WaitFor(() => Current() >= int.Parse(paused.Last().Split(',')[0]) + 10);
+            await test.Workbook.StopRecording();
+            var stopped = Recorded(1);
+            Assert.NotEmpty(stopped);
+            await TestHost.WaitFor(() => Current() >= int.Parse(stopped.Last().Split(',')[0]) + 5);
+            Assert.Equal(stopped, Recorded(1));
         }
 
         [Fact]
