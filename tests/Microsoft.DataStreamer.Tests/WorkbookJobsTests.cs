@@ -51,6 +51,7 @@ namespace Microsoft.DataStreamer.Tests
             var test = await Import(500);
             int Current() => int.Parse(test.Cell("Data In", 2, 2) ?? "0");
             string[] Recorded(int index) => File.ReadAllLines(Directory.GetFiles(test.Folder, "recording-*.csv").OrderBy(f => f).ElementAt(index));
+            int LastRow(string[] lines) => int.Parse(lines.Last().Split(',')[0]);
             await test.Workbook.StartReading();
             await test.Workbook.StartRecording();
             Assert.Equal(DataSourceStatus.Recording, test.Workbook.ActiveDataSource.DataSource.Status);
@@ -58,16 +59,17 @@ namespace Microsoft.DataStreamer.Tests
             await TestHost.WaitFor(() => Current() >= 5);
             await test.Workbook.PauseRecording();
             var paused = Recorded(0);
-            await TestHost.WaitFor(() => Current() >= int.Parse(paused.Last().Split(',')[0]) + 5);
+            await TestHost.WaitFor(() => Current() >= LastRow(paused) + 5);
             await test.Workbook.StopRecording();
             Assert.Equal(paused, Recorded(0));
 
             await test.Workbook.StartRecording();
-            await TestHost.WaitFor(() => Current() >= int.Parse(paused.Last().Split(',')[0]) + 10);
+            await TestHost.WaitFor(() => Current() >= LastRow(paused) + 10);
             await test.Workbook.StopRecording();
             var stopped = Recorded(1);
             Assert.NotEmpty(stopped);
-            await TestHost.WaitFor(() => Current() >= int.Parse(stopped.Last().Split(',')[0]) + 5);
+            Assert.Equal($"{LastRow(stopped)},{LastRow(stopped) * 2},{LastRow(stopped) * 3}", stopped.Last());
+            await TestHost.WaitFor(() => Current() >= LastRow(stopped) + 5);
             Assert.Equal(stopped, Recorded(1));
         }
 
