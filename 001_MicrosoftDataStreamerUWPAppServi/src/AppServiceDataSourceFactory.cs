@@ -110,10 +110,11 @@ namespace Microsoft.DataStreamer.UWP.AppService
                 {
                     rato.Wait();
                     using (Stream s = rato.Result.AsStream())
+                    using (var logo = new Bitmap(s))
                     {
-                        // The stream is disposed on exit, but the Bitmap still reads from it
-                        // later, which can make drawing the image fail.
-                        return new Bitmap(s);
+                        // The stream is disposed on exit, so a copy that does not read from it
+                        // is returned.
+                        return new Bitmap(logo);
                     }
                 }
             }
