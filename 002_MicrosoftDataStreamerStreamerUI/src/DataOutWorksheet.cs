@@ -36,10 +36,11 @@ namespace Microsoft.DataStreamer.StreamerUI
             {
                 using (SuspendUpdates)
                 {
-                    // Sets the handler without calling base.Render, so it stays active for the
-                    // whole render rather than being cleared first.
-                    OnChangeHandler = OnChange;
+                    // As in EditableWorksheet, the handler is detached while the view writes its
+                    // cells, so that rendering does not count as the user's edits.
+                    OnChangeHandler = null;
                     _dataOutView.Render();
+                    OnChangeHandler = OnChange;
                 }
             }
         }

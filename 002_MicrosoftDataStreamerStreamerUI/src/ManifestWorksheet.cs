@@ -45,7 +45,7 @@ namespace Microsoft.DataStreamer.StreamerUI
 
         public override void SendMessage(string msg)
         {
-            View.SendMessage(msg);
+            View?.SendMessage(msg);
         }
     }
 }

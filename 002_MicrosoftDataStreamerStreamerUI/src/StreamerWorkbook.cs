@@ -222,6 +222,8 @@ namespace Microsoft.DataStreamer.StreamerUI
             // Wrap in awaiter to support calling simultaneously from multiple sources
             _displayActivity = await _displayActivity.SafeStop();
             _displayActivity = await _displayFactory.CreateDisplayActivity(this, Logger, DataDelay.Value);
+            // A timer left from an earlier run would end this one at its own time.
+            _timer = _timer.SafeDispose();
 
             // Durations of 1000 hours or more are treated as unlimited and get no timer; the
             // interval is in milliseconds, so 30 seconds gives 30000.
@@ -470,7 +472,8 @@ namespace Microsoft.DataStreamer.StreamerUI
                     ds.ReadInterval = workbook.DataDelay.Value;
                     // Sources are restarted so the new read interval takes effect while reading is
                     // active.
-                    ds.StartReading();
+                    ds.StartReading().ContinueWith(t => TrackError(t.Exception, nameof(OnSettingsChange)),
+                        TaskContinuationOptions.OnlyOnFaulted);
                 }
             }
         }

@@ -245,9 +245,11 @@ namespace Microsoft.DataStreamer.StreamerUI
                 (addManifest && haveManifest && _worksheetManifest == null) ||
                 (haveCommands && _worksheetCommands == null))
             {
-                // The result of TryEnter is ignored, so after 3000 ms the body runs without the
-                // lock, and Monitor.Exit then throws SynchronizationLockException.
-                Monitor.TryEnter(_worksheetLock, 3000);
+                // When another thread still holds the lock after 3000 ms, no sheet is made here.
+                if (!Monitor.TryEnter(_worksheetLock, 3000))
+                {
+                    return;
+                }
                 try
                 {
                     // Sheets are created from last to first, and each is placed before the one
@@ -301,16 +303,15 @@ namespace Microsoft.DataStreamer.StreamerUI
 
         private int? ChannelsCountInSheet()
         {
-            // Reads the channel count from a named cell on the settings sheet. A missing sheet or
-            // an empty value gives null.
+            // Reads the channel count from a named cell on the settings sheet. A missing sheet, an
+            // empty value or one that is not an integer gives null.
             const string channelsCount = "DataChannelCountSetting";
             var setting = Workbook.Implementation.FindWorksheet(SettingsWorksheetInfo)?.GetCellValue(channelsCount)
                 ?.ToString();
             int? result = null;
-            if (!string.IsNullOrEmpty(setting))
+            if (int.TryParse(setting, out var count))
             {
-                // A value that is not an integer makes int.Parse throw FormatException.
-                result = int.Parse(setting);
+                result = count;
             }
 
             return result;

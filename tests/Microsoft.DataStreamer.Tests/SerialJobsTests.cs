@@ -49,6 +49,10 @@ namespace Microsoft.DataStreamer.Tests
             Assert.Equal(DataSourceStatus.Opened, test.Workbook.ActiveDataSource.DataSource.Status);
             Assert.Matches(@"^\d+$", test.Cell("Data In", 9, 2));
             Assert.Null(test.Cell("Data In", 10, 2));
+
+            await test.Workbook.StartReading(20);
+            await test.Excel.Edit("Settings", 4, 2, "200");
+            await TestHost.WaitFor(() => !test.Workbook.IsReading);
         }
 
         [Fact]

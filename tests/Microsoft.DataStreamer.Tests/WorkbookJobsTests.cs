@@ -35,14 +35,26 @@ namespace Microsoft.DataStreamer.Tests
         }
 
         [Fact]
-        public async Task ADurationEndsReading()
+        public async Task ADurationEndsReading_OnlyInTheRunItWasGivenFor()
         {
-            var test = await Import();
+            var test = await Import(500);
 
             await test.Workbook.StartReading(0, TimeSpan.FromMilliseconds(300));
 
             await TestHost.WaitFor(() => !test.Workbook.IsReading);
             Assert.Equal(DataSourceStatus.Opened, test.Workbook.ActiveDataSource.DataSource.Status);
+
+            await test.Workbook.StartReading(0, TimeSpan.FromMilliseconds(300));
+            await test.Workbook.StopReading();
+            await test.Workbook.StartReading();
+            await Task.Delay(600);
+            Assert.True(test.Workbook.IsReading);
+
+            await test.Workbook.StartReading(0, TimeSpan.FromMilliseconds(300));
+            await test.Workbook.StartReading(0, TimeSpan.FromMilliseconds(1500));
+            await Task.Delay(600);
+            Assert.True(test.Workbook.IsReading);
+            await TestHost.WaitFor(() => !test.Workbook.IsReading);
         }
 
         [Fact]

@@ -70,7 +70,7 @@ namespace Microsoft.DataStreamer.Data
         int ReadInterval { get; set; }
         Task<IActivity> StartActivity(string name);
         Task UpdateStatus(DataSourceStatus status);
-        Task StartReading(int numSamples = 0);
+        Task StartReading(int? numSamples = null);
         Task StopReading();
         Task StartedRecording();
         Task StoppedRecording();

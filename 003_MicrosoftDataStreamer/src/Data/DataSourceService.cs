@@ -52,11 +52,15 @@ namespace Microsoft.DataStreamer.Data
         public Task UpdateStatus(DataSourceStatus status) => DataSource.UpdateStatus(status);
 
         /// <summary>
-        /// With a sample count above 0 the workbook stops reading once that many lines arrived.
+        /// With a sample count above 0 the workbook stops reading once that many lines arrived; a
+        /// restart without a count keeps what is left of it.
         /// </summary>
-        public async Task StartReading(int numSamples = 0)
+        public async Task StartReading(int? numSamples = null)
         {
-            _counter.Remaining = numSamples;
+            if (numSamples.HasValue)
+            {
+                _counter.Remaining = numSamples.Value;
+            }
             await DataSource.StartReading();
         }
 
