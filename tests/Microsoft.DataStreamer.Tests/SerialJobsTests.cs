@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.DataStreamer.Core;
@@ -53,6 +54,24 @@ namespace Microsoft.DataStreamer.Tests
             await test.Workbook.StartReading(20);
             await test.Excel.Edit("Settings", 4, 2, "200");
             await TestHost.WaitFor(() => !test.Workbook.IsReading);
+        }
+
+        [Fact]
+        public async Task LinesThatArriveTogetherAreAllRecordedInOrder()
+        {
+            using var device = new SerialDevice("COM51");
+            var test = await TestHost.Start();
+            await test.Connect("Arduino Uno (COM51)");
+            await test.Workbook.StartReading();
+            await test.Workbook.StartRecording();
+            var burst = Enumerable.Range(1001, 40).Select(i => $"{i},1,1").ToList();
+
+            device.Send(string.Join("\n", burst));
+            await Task.Delay(3000);
+            await test.Workbook.StopRecording();
+
+            var recorded = File.ReadAllLines(Directory.GetFiles(test.Folder, "recording-*.csv").Single());
+            Assert.Equal(burst, recorded.Where(line => line.EndsWith(",1,1")));
         }
 
         [Fact]

@@ -39,7 +39,7 @@ namespace Microsoft.DataStreamer.Serial
             this.Image = info.ConnectImage;
             this.DisconnectImage = info.DisconnectImage;
 
-            // The port must exist before Open, BaudRate or NameSuffix is used; NameSuffix reads
+            // The port must exist before BaudRate or NameSuffix is used; NameSuffix reads
             // PortName without a null check.
             CreateSerialPort();
 
@@ -122,6 +122,11 @@ namespace Microsoft.DataStreamer.Serial
         {
             try
             {
+                // Closing disposes the port, so one is made again for a new Open.
+                if (_serialPort == null)
+                {
+                    CreateSerialPort();
+                }
                 _serialPort.Open();
                 if (_serialPort.IsOpen)
                 {
@@ -268,12 +273,18 @@ namespace Microsoft.DataStreamer.Serial
             // the buffer would fill up with unprocessed data.
             try
             {
-                _serialPort.ReadExisting();
-                if (_serialPort.BytesToRead > 0)
+                var waiting = _serialPort.BytesToRead;
+                if (waiting < 0)
                 {
-                    var data = new byte[_serialPort.BytesToRead];
-                    // Empties anything left after ReadExisting so the buffer cannot fill up.
-                    _serialPort.Read(data, 0, _serialPort.BytesToRead);
+                    // A port whose device is gone can answer the count with -1 instead of failing.
+                    throw new System.IO.IOException("DataStreamerSerialDataSourceExceptionNotConnected");
+                }
+                while (waiting > 0)
+                {
+                    // Lines that the port's events left in the buffer go to the same handler, so
+                    // none is lost. A round that reads nothing waits for the next poll.
+                    _serialPort_DataReceived(_serialPort, null);
+                    waiting = _serialPort.BytesToRead < waiting ? _serialPort.BytesToRead : 0;
                 }
             }
             catch (Exception)
