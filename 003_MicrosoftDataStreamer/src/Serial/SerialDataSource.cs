@@ -284,7 +284,8 @@ namespace Microsoft.DataStreamer.Serial
                     // Lines that the port's events left in the buffer go to the same handler, so
                     // none is lost. A round that reads nothing waits for the next poll.
                     _serialPort_DataReceived(_serialPort, null);
-                    waiting = _serialPort.BytesToRead < waiting ? _serialPort.BytesToRead : 0;
+                    var left = _serialPort.BytesToRead;
+                    waiting = left < waiting ? left : 0;
                 }
             }
             catch (Exception)
