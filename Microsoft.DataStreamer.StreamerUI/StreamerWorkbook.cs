@@ -357,9 +357,7 @@ namespace Microsoft.DataStreamer.StreamerUI
             var manifestWorksheetImpl = _impl.FindWorksheet(StreamerWorksheetFactory.ManifestWorksheetInfo);
             // Any value other than "0", including a missing sheet or range, counts as generated.
             isGenerated = manifestWorksheetImpl?.GetRangeValue("Manifest_Generated") != "0";
-            string allTestChannels = manifestWorksheetImpl?.GetRangeValue("Manifest_Id");
-
-            return allTestChannels;
+            return manifestWorksheetImpl?.GetRangeValue("Manifest_Id");
         }
 
         public IList<string> GetChannelNames(int numChannels)

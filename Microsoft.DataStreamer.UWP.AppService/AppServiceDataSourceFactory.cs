@@ -106,10 +106,10 @@ namespace Microsoft.DataStreamer.UWP.AppService
             {
                 // Requests a 64 by 64 logo and waits on it synchronously, because the caller
                 // builds its list in a plain loop.
-                using (var rato = app.DisplayInfo.GetLogo(new Windows.Foundation.Size(64.0, 64.0)).OpenReadAsync().AsTask())
+                using (var openLogo = app.DisplayInfo.GetLogo(new Windows.Foundation.Size(64.0, 64.0)).OpenReadAsync().AsTask())
                 {
-                    rato.Wait();
-                    using (Stream s = rato.Result.AsStream())
+                    openLogo.Wait();
+                    using (Stream s = openLogo.Result.AsStream())
                     using (var logo = new Bitmap(s))
                     {
                         // The stream is disposed on exit, so a copy that does not read from it
