@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Microsoft.DataStreamer.Tests
 {
-    public class SerialJobsTests
+    public class SerialDataSourceTests
     {
         [Fact]
         public async Task ListsSerialDevicesWithImagesAndCompanionApps_LeavingOutExcludedDevices()

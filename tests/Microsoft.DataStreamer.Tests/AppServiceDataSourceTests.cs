@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Microsoft.DataStreamer.Tests
 {
-    public class AppServiceJobsTests
+    public class AppServiceDataSourceTests
     {
         [Fact]
         public async Task ConnectingAnAppTakesItsManifest_StreamsItsData_RunsCommandsBothWays_AndSendsItEvents()

@@ -8,9 +8,9 @@ using Xunit;
 namespace Microsoft.DataStreamer.Tests
 {
     /// <summary>
-    /// The workbook's jobs, run on an imported data file.
+    /// The streamer workbook's operations, run on an imported data file.
     /// </summary>
-    public class WorkbookJobsTests
+    public class StreamerWorkbookTests
     {
         private static async Task<TestHost> Import(int lines = 50)
         {

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Microsoft.DataStreamer.Tests
 {
-    public class RulesTests
+    public class ManifestMismatchTests
     {
         private const string Weather = "#MANIFEST {\"id\":\"weather-1\",\"name\":\"Weather\",\"channels\":[{\"name\":\"Temp\"},{\"name\":\"Humidity\"}]}";
         private const string Soil = "#MANIFEST {\"id\":\"soil-2\",\"name\":\"Soil\",\"channels\":[{\"name\":\"Moisture\"}]}";
