@@ -49,8 +49,8 @@ namespace Microsoft.DataStreamer.StreamerUI
 
             // Sheet events are routed back here so data-out cells can be pushed on recalculation
             // and worksheet wrappers are released when the user deletes a sheet.
-            _impl.OnSheetCalculate = new Func<string, Task>(worksheet_Calculate);
-            _impl.OnSheetBeforeDelete = new Func<string, Task>(worksheet_SheetBeforeDelete);
+            _impl.OnSheetCalculate = worksheet_Calculate;
+            _impl.OnSheetBeforeDelete = worksheet_SheetBeforeDelete;
         }
 
         #region Public State Members
@@ -182,11 +182,7 @@ namespace Microsoft.DataStreamer.StreamerUI
             // is being disposed.
             await StopReading();
 
-            var tasks = new List<Task>
-            {
-                IterateDataSources(async ds => await ds.SafeDisposeAsync(), nameof(DisconnectAll))
-            };
-            await Task.WhenAll(tasks);
+            await IterateDataSources(async ds => await ds.SafeDisposeAsync(), nameof(DisconnectAll));
             // A fresh bag replaces the old one because the concurrent bag offers no clear on this
             // framework version.
             _dataSources = new ConcurrentBag<IDataSourceService>();
@@ -225,12 +221,11 @@ namespace Microsoft.DataStreamer.StreamerUI
             // A timer left from an earlier run would end this one at its own time.
             _timer = _timer.SafeDispose();
 
-            // Durations of 1000 hours or more are treated as unlimited and get no timer; the
-            // interval is in milliseconds, so 30 seconds gives 30000.
+            // Durations of 1000 hours or more are treated as unlimited and get no timer.
             if (duration.HasValue && duration.Value.TotalHours < 1000)
             {
-                _timer = new System.Timers.Timer(duration.Value.TotalSeconds * 1000);
-                _timer.Elapsed += new ElapsedEventHandler(Timer_Elapsed);
+                _timer = new System.Timers.Timer(duration.Value.TotalMilliseconds);
+                _timer.Elapsed += Timer_Elapsed;
             }
 
             await IterateDataSources(async dataSource =>

@@ -23,7 +23,6 @@ namespace Microsoft.DataStreamer.StreamerUI
         {
             _localization = localization;
             _syncContext = syncContext;
-            _syncContext = syncContext;
             _userNotification = userNotification;
         }
 
