@@ -343,7 +343,7 @@ namespace Microsoft.DataStreamer.StreamerUI
             get
             {
                 // Existing manifest text lives at row 1, column 12 of the manifest sheet.
-                return GetCellValue(StreamerWorksheetFactory.ManifestWorksheetInfo, 1, 12);
+                return GetCellValue(StreamerWorksheetFactory.ManifestWorksheetInfo, 1, ManifestView.JsonColumn);
             }
         }
 
@@ -365,7 +365,7 @@ namespace Microsoft.DataStreamer.StreamerUI
             // null is kept for empty cells so the list length always equals numChannels.
             for (var c = 0; c < numChannels; c++)
             {
-                var cell = worksheet.GetCellValue(4, c + 2)?.ToString();
+                var cell = worksheet.GetCellValue(DataInView.HeaderRow, c + 2)?.ToString();
                 channels.Add(cell);
             }
 

@@ -54,9 +54,8 @@ namespace Microsoft.DataStreamer.UWP.AppService
         public async Task<IList<DataSourceInfo>> GetDataSources()
         {
             var availableDataSources = new List<DataSourceInfo>();
-            // Blocks on the lookup; the name must match the service the companion apps register,
-            // the same value as AppServiceConnectionAppServiceName.
-            var result = AppServiceCatalog.FindAppServiceProvidersAsync("com.microsoft.datastreamerconnect").AsTask().Result;
+            // Blocks on the lookup; the name must match the service the companion apps register.
+            var result = AppServiceCatalog.FindAppServiceProvidersAsync(ApplicationServiceConnectConstants.AppServiceConnectionAppServiceName).AsTask().Result;
 
             if (result != null)
             {

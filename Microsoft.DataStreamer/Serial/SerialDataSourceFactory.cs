@@ -76,9 +76,9 @@ namespace Microsoft.DataStreamer.Serial
         /// </summary>
         private static readonly Dictionary< string, (Image, Image) > _images = new Dictionary<string, (Image, Image)>()
         {
-            { "Adafruit Circuit Playground", ( Resources.Device_AdafruitCircuitPlayground, Resources.Device_AdafruitCircuitPlayground_Disconnect ) },
-            { "Arduino Uno", ( Resources.Device_ArduinoUno, Resources.Device_ArduinoUno_Disconnect ) },
-            { "BBC micro:bit", ( Resources.Device_Microbit, Resources.Device_Microbit_Disconnect ) },
+            { SerialDeviceType.AdafruitCircuitPlayground, ( Resources.Device_AdafruitCircuitPlayground, Resources.Device_AdafruitCircuitPlayground_Disconnect ) },
+            { SerialDeviceType.ArduinoUno, ( Resources.Device_ArduinoUno, Resources.Device_ArduinoUno_Disconnect ) },
+            { SerialDeviceType.BBCMicroBit, ( Resources.Device_Microbit, Resources.Device_Microbit_Disconnect ) },
             { "unknown", (Resources.Device_Unknown, Resources.Device_Unknown_Disconnect ) }
         };
 
@@ -89,7 +89,7 @@ namespace Microsoft.DataStreamer.Serial
             if ( !_images.ContainsKey( key ) )
             {
                 // Descriptions containing "mbed serial port" get the micro:bit images.
-                key = key.Contains( "mbed serial port" ) ? "BBC micro:bit" : "unknown";
+                key = key.Contains( "mbed serial port" ) ? SerialDeviceType.BBCMicroBit : "unknown";
             }
 
             info.ConnectImage = _images[ key ].Item1;

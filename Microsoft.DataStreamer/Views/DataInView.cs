@@ -17,7 +17,7 @@ namespace Microsoft.DataStreamer.Views
     public class DataInView : ViewObject
     {
         private const int CurrentRow = 2;
-        private const int HeaderRow = 4;
+        public const int HeaderRow = 4;
         private const int FirstHistoryRow = 5;
 
         private readonly IStreamerWorkbook _workbook;

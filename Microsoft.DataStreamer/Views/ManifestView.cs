@@ -12,7 +12,7 @@ namespace Microsoft.DataStreamer.Views
     public class ManifestView : ViewObject
     {
         private const int ChannelsRow = 6;
-        private const int JsonColumn = 12;
+        public const int JsonColumn = 12;
 
         private readonly DataSourceManifest _manifest;
         private readonly ILocalizedContent _localization;
