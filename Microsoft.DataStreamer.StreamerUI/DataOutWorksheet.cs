@@ -30,21 +30,6 @@ namespace Microsoft.DataStreamer.StreamerUI
             Render();
         }
 
-        public override void Render()
-        {
-            using (AllowEditing)
-            {
-                using (SuspendUpdates)
-                {
-                    // As in EditableWorksheet, the handler is detached while the view writes its
-                    // cells, so that rendering does not count as the user's edits.
-                    OnChangeHandler = null;
-                    _dataOutView.Render();
-                    OnChangeHandler = OnChange;
-                }
-            }
-        }
-
         public Guid SinkId => _id;
 
         public Data.IDataSink DataSink { get; set; }
